@@ -200,7 +200,7 @@ namespace HowToFishDirect
                     SteamId = sid,
                     InstallId = Plugin.InstallId,
                     GameVersion = Application.version ?? "",
-                    ModVersion = Plugin.ModVersion
+                    ModVersion = Plugin.PluginVersion
                 };
                 _networkManager.ClientManager.Broadcast(msg, Channel.Reliable);
                 _helloAttempts++;
@@ -288,7 +288,7 @@ namespace HowToFishDirect
                 if (!string.Equals(msg.GameVersion, hostVersion, StringComparison.Ordinal))
                 {
                     Plugin.LogWarn("Rejecting client " + conn.ClientId + ": game " + msg.GameVersion + " vs host " + hostVersion
-                                   + " (peer mod " + msg.ModVersion + ", host mod " + Plugin.ModVersion + ").");
+                                   + " (peer mod " + msg.ModVersion + ", host mod " + Plugin.PluginVersion + ").");
                     try
                     {
                         var rej = new SessionRejectBroadcast
@@ -305,10 +305,10 @@ namespace HowToFishDirect
                     return;
                 }
 
-                if (!string.Equals(msg.ModVersion, Plugin.ModVersion, StringComparison.Ordinal))
+                if (!string.Equals(msg.ModVersion, Plugin.PluginVersion, StringComparison.Ordinal))
                 {
                     // Mod builds may differ; the wire protocol check above already guarantees the peers can talk.
-                    Plugin.LogInfo("Client " + conn.ClientId + " is running mod " + msg.ModVersion + " (host " + Plugin.ModVersion
+                    Plugin.LogInfo("Client " + conn.ClientId + " is running mod " + msg.ModVersion + " (host " + Plugin.PluginVersion
                                    + "); accepted (mod versions do not need to match).");
                 }
 
@@ -365,7 +365,7 @@ namespace HowToFishDirect
             {
                 Seed = GameInfo.Seed,
                 HostGameVersion = Application.version ?? "",
-                HostModVersion = Plugin.ModVersion
+                HostModVersion = Plugin.PluginVersion
             };
             _networkManager.ServerManager.Broadcast(conn, info, false, Channel.Reliable);
         }
