@@ -104,6 +104,7 @@ namespace HowToFishDirect
                 // Each config entry may be null. It is read only when present; otherwise the field
                 // keeps its default.
                 if (Plugin.CfgPort != null) _port = Plugin.CfgPort.Value.ToString();
+                if (Plugin.CfgPort != null) _joinPort = Plugin.CfgPort.Value.ToString();
                 if (Plugin.CfgMaxPlayers != null) _maxPlayers = Plugin.CfgMaxPlayers.Value;
                 if (Plugin.CfgJoinIp != null) _joinIp = Plugin.CfgJoinIp.Value;
                 if (Plugin.CfgShowOverlay != null) _visible = Plugin.CfgShowOverlay.Value;
