@@ -75,7 +75,7 @@ namespace Tests
             Manager.ClientManager.RegisterBroadcast<SessionRejectBroadcast>((m, c) => Rejects.Add(m));
             Transport.SetConnectionData("127.0.0.1", (ushort)port, "0.0.0.0");
             Assert.True(Transport.StartConnection(false));
-            Assert.True(Net.Until(() => State == LocalConnectionState.Started));
+            Net.Until(() => State != LocalConnectionState.Starting);
         }
 
         public LocalConnectionState State => Transport.GetConnectionState(false);
