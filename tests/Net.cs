@@ -44,7 +44,7 @@ namespace Tests
             for (float t = 0f; t < seconds; t += 0.05f)
             {
                 if (condition()) return true;
-                Thread.Sleep(2);
+                Thread.Sleep(10);
                 EngineLoop.RunFrame(0.05f);
             }
             return condition();

@@ -35,6 +35,33 @@ namespace Tests
                 Assert.False(ConnectionManager.IsUsingSteam);
                 Assert.True(run.Shows("Hosting on UDP port " + port));
                 Assert.Contains("Spawning player for connection 0 as identity 111.", run.Output);
+                run.Do("click Font, scroll, hotkey");
+                Assert.True(run.Shows("transport: client=Started, server=Started, clients=1"));
+            }
+        }
+
+        [Fact]
+        public void AJoinerSaysHelloAgainEveryThreeQuarterSecondsAtMostEightTimes()
+        {
+            using (var run = new Run())
+            {
+                var go = new GameObject("SilentHost");
+                var host = go.AddComponent<FishNet.Managing.NetworkManager>();
+                var transport = go.AddComponent<FishNet.Transporting.UTP.UnityTransport>();
+                int hellos = 0;
+                host.ServerManager.RegisterBroadcast<ClientHelloBroadcast>((c, m, ch) => hellos++, false);
+                int port = Net.FreePort();
+                transport.SetConnectionData("127.0.0.1", (ushort)port, "0.0.0.0");
+                Assert.True(transport.StartConnection(true));
+                run.Do(Net.JoinCard, "click 7777", "key Backspace 4", "type " + port, "click Join Room 2");
+                Assert.True(Net.Until(() => hellos == 1));
+                run.Wait(0.5f);
+                Net.Until(() => false, 0.04f);
+                Assert.Equal(1, hellos);
+                Assert.True(Net.Until(() => hellos == 8, 10f));
+                run.Wait(2f);
+                Net.Until(() => false, 0.5f);
+                Assert.Equal(8, hellos);
             }
         }
 

@@ -113,8 +113,8 @@ public class ConnectionManager : MonoBehaviour
     private void OnClientConnectionState(ClientConnectionStateArgs args)
     {
         if (args.ConnectionState != LocalConnectionState.Started) return;
+        Console.WriteLine("[game] client started" + (_clientConnectionExpected ? " (joining)" : "") + "; asking the server for a player");
         _clientConnectionExpected = false;
-        Console.WriteLine("[game] client started; asking the server for a player");
         Server.Instance.SpawnPlayer(new Vector3(0.8f, 0.6f, 0.4f), false);
     }
 
