@@ -65,12 +65,9 @@ public static class PlayerUI
 
 public static class LocalizationManager
 {
-    public static int Language { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetLanguage(int index)
     {
-        Language = index;
         Console.WriteLine("[game] language " + index);
     }
 }

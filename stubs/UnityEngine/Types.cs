@@ -54,7 +54,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -78,8 +77,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
@@ -89,15 +86,12 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
-
         public static int Clamp(int value, int min, int max) => value < min ? min : (value > max ? max : value);
         public static float Clamp(float value, float min, float max) => value < min ? min : (value > max ? max : value);
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
