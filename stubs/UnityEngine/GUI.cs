@@ -1,4 +1,4 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUIUtility, Texture2D).
+// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUIUtility,
 // Texture2D). Not Unity: nothing is rendered. OnGUI runs as in Unity, a Layout pass before every
 // event, so GUILayout hands out the rects that the Layout pass worked out; texts drawn in the
 // Repaint pass are kept, in screen pixels, for the start to print and click.
