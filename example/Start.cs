@@ -167,7 +167,7 @@ namespace Example
             }
             else
             {
-                int n = 1;
+                int n;
                 int last = target.LastIndexOf(' ');
                 if (last > 0 && int.TryParse(target.Substring(last + 1), out n)) target = target.Substring(0, last);
                 else n = 1;

@@ -16,11 +16,14 @@ namespace UnityEngine
     {
         private static readonly List<Event> Queued = new List<Event>();
 
+        // Messages are looked up by reflection once a type, not every frame.
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
+
         /// <summary>Texts drawn (GUI.Label, text fields) in the last frame's Repaint, in screen pixels.</summary>
         public static List<DrawnText> LastFrameTexts { get; private set; } = new List<DrawnText>();
 
         /// <summary>Where the mouse is, in screen pixels; queued mouse events move it.</summary>
-        public static Vector2 MousePosition { get; set; } = new Vector2(-1000f, -1000f);
+        public static Vector2 MousePosition { get; internal set; } = new Vector2(-1000f, -1000f);
 
         public static void Queue(Event e)
         {
@@ -86,14 +89,14 @@ namespace UnityEngine
             }
         }
 
-        internal static MethodInfo Find(Type t, string method)
+        internal static MethodInfo Find(Type type, string method)
         {
-            for (; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) return m;
-            }
-            return null;
+            MethodInfo found;
+            if (Messages.TryGetValue((type, method), out found)) return found;
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && found == null; t = t.BaseType)
+                found = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            Messages[(type, method)] = found;
+            return found;
         }
     }
 }

@@ -2,9 +2,7 @@
 // Texture2D). Not Unity: nothing is rendered. OnGUI runs as in Unity, a Layout pass before every
 // event, so GUILayout hands out the rects that the Layout pass worked out; texts drawn in the
 // Repaint pass are kept, in screen pixels, for the start to print and click.
-using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -204,8 +202,6 @@ namespace UnityEngine
             return Intersect(c.Visible, new Rect(local.x + c.Offset.x, local.y + c.Offset.y, local.width, local.height));
         }
 
-        internal static bool ScreenPointShows(Vector2 screen) => Current.Visible.Contains(screen);
-
         private static Rect Intersect(Rect a, Rect b)
         {
             float x = Mathf.Max(a.x, b.x), y = Mathf.Max(a.y, b.y);
@@ -233,14 +229,14 @@ namespace UnityEngine
             events.Add(new Event { type = EventType.Repaint, screenPosition = EngineLoop.MousePosition });
             foreach (Event e in events)
             {
-                if (e.type != EventType.Repaint && e.type != EventType.KeyDown) EngineLoop.MousePosition = e.screenPosition;
+                // A key press happens where the mouse is; a mouse event moves it.
                 if (e.type == EventType.KeyDown) e.screenPosition = EngineLoop.MousePosition;
+                else EngineLoop.MousePosition = e.screenPosition;
                 foreach (Component c in components)
                 {
                     if (c.destroyed) continue;
-                    MethodInfo onGui = EngineLoop.Find(c.GetType(), "OnGUI");
-                    Pass(c, onGui, new Event { type = EventType.Layout, screenPosition = EngineLoop.MousePosition });
-                    Pass(c, onGui, e);
+                    Pass(c, new Event { type = EventType.Layout, screenPosition = EngineLoop.MousePosition });
+                    Pass(c, e);
                 }
             }
             Event.current = null;
@@ -248,20 +244,13 @@ namespace UnityEngine
             EngineLoop.SetDrawn(_drawn);
         }
 
-        private static void Pass(Component c, MethodInfo onGui, Event e)
+        private static void Pass(Component c, Event e)
         {
             Event.current = e;
             GUIClip.Reset();
             GUILayout.BeginPass(c);
             _controlId = 0;
-            try
-            {
-                onGui.Invoke(c, null);
-            }
-            catch (TargetInvocationException ex)
-            {
-                Console.WriteLine("[Unity] " + c.GetType().Name + ".OnGUI: " + ex.InnerException);
-            }
+            EngineLoop.Call(c, "OnGUI");
         }
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
