@@ -16,9 +16,6 @@ namespace Tests
 {
     public static class Net
     {
-        public const string CreateCard = "click Host a game and send your IP";
-        public const string JoinCard = "click Enter a friend's IP";
-
         /// <summary>A UDP port the OS has just handed out.</summary>
         public static int FreePort()
         {
@@ -50,10 +47,16 @@ namespace Tests
             return condition();
         }
 
+        /// <summary>What a person types to host on the port from the home page.</summary>
+        public static string[] HostCommands(int port) => new[] { Run.CreateCard, "click 7777", "key Backspace 4", "type " + port, "click Create Room 2" };
+
+        /// <summary>What a person types to join 127.0.0.1 on the port from the home page.</summary>
+        public static string[] JoinCommands(int port) => new[] { Run.JoinCard, "click 7777", "key Backspace 4", "type " + port, "click Join Room 2" };
+
         /// <summary>Hosts from the Create Room page on the port, the way a person does.</summary>
         public static void Host(Run run, int port)
         {
-            run.Do(CreateCard, "click 7777", "key Backspace 4", "type " + port, "click Create Room 2");
+            run.Do(HostCommands(port));
             Assert.True(Until(() => run.Shows("Connected")), run.Output);
         }
     }

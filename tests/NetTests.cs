@@ -35,7 +35,7 @@ namespace Tests
                 Assert.False(ConnectionManager.IsUsingSteam);
                 Assert.True(run.Shows("Hosting on UDP port " + port));
                 Assert.Contains("Spawning player for connection 0 as identity 111.", run.Output);
-                run.Do("click Font, scroll, hotkey");
+                run.Do(Run.SettingsCard);
                 Assert.True(run.Shows("transport: client=Started, server=Started, clients=1"));
             }
         }
@@ -53,7 +53,7 @@ namespace Tests
                 int port = Net.FreePort();
                 transport.SetConnectionData("127.0.0.1", (ushort)port, "0.0.0.0");
                 Assert.True(transport.StartConnection(true));
-                run.Do(Net.JoinCard, "click 7777", "key Backspace 4", "type " + port, "click Join Room 2");
+                run.Do(Net.JoinCommands(port));
                 Assert.True(Net.Until(() => hellos == 1));
                 run.Wait(0.5f);
                 Net.Until(() => false, 0.04f);
@@ -72,7 +72,7 @@ namespace Tests
             {
                 Net.WriteSave(run.Dir, "Older", 5);
                 Net.WriteSave(run.Dir, "Newest", 9);
-                run.Do(Net.CreateCard);
+                run.Do(Run.CreateCard);
                 Assert.True(run.Shows("Current save: Newest"));
                 Assert.True(run.Shows("Island 2 · Hard"));
                 Net.WriteSave(run.Dir, "IP Host", 1);
@@ -97,7 +97,7 @@ namespace Tests
             {
                 Net.WriteSave(run.Dir, "Gone", 1);
                 int port = ((IPEndPoint)taken.Client.LocalEndPoint).Port;
-                run.Do(Net.CreateCard, "click 7777", "key Backspace 4", "type " + port, "click Create Room 2");
+                run.Do(Net.HostCommands(port));
                 Net.Until(() => run.Shows("Connection failed: Host failed to start (port may be in use)"));
                 Assert.True(run.Shows("Connection failed: Host failed to start (port may be in use)"));
                 Assert.True(MainMenuManager.IsInMenu);
@@ -122,7 +122,7 @@ namespace Tests
             using (var run = new Run())
             {
                 Net.WriteSave(run.Dir, "IP Host", 1);
-                run.Do(Net.CreateCard);
+                run.Do(Run.CreateCard);
                 Rect label = run.RectOf("Max players");
                 for (int i = 0; i < 8; i++) run.Do("click " + (int)(label.xMax + 150f - 103f) + " " + (int)label.center.y);
                 Assert.Contains("1", run.Texts);
@@ -140,11 +140,11 @@ namespace Tests
             using (var run = new Run("--steam-id", "222"))
             {
                 int port = Net.FreePort();
-                host.Send(Net.CreateCard, "click 7777", "key Backspace 4", "type " + port, "click Create Room 2");
+                host.Send(Net.HostCommands(port));
                 Assert.True(host.WaitFor("Host start: server=True"), host.Output);
                 int seed = int.Parse(Regex.Match(host.Output, @"seed=(\d+)").Groups[1].Value);
 
-                run.Do(Net.JoinCard, "click 7777", "key Backspace 4", "type " + port, "click Join Room 2");
+                run.Do(Net.JoinCommands(port));
                 Assert.True(host.WaitFor("-> identity 222.") && Net.Until(() => run.Shows("Connected")), run.Output + host.Output);
                 Assert.Equal(seed, GameInfo.Seed);
                 Assert.Contains("RecentJoinTargets = 127.0.0.1:" + port + "\n", run.Config);
@@ -154,7 +154,7 @@ namespace Tests
                 Assert.True(MainMenuManager.IsInMenu);
                 Assert.True(host.WaitFor("Saved host world after a client disconnected."));
 
-                run.Do(Net.JoinCard, "click Join Room 2");
+                run.Do(Run.JoinCard, "click Join Room 2");
                 Assert.True(Net.Until(() => run.Shows("Connected")));
                 Assert.Contains("RecentJoinTargets = 127.0.0.1:" + port + "\n", run.Config);
                 run.Dispose();
@@ -169,9 +169,9 @@ namespace Tests
             using (var run = new Run())
             {
                 int port = Net.FreePort();
-                host.Send(Net.CreateCard, "click 7777", "key Backspace 4", "type " + port, "click Create Room 2");
+                host.Send(Net.HostCommands(port));
                 Assert.True(host.WaitFor("Host start: server=True"), host.Output);
-                run.Do(Net.JoinCard, "click 7777", "key Backspace 4", "type " + port, "click Join Room 2");
+                run.Do(Net.JoinCommands(port));
                 Assert.True(Net.Until(() => run.Shows("Connection rejected")), run.Output);
                 Assert.True(run.Shows("Game version mismatch: host 1.1.4, you 1.1.3"));
                 Net.Until(() => !DirectNet.DirectSessionActive);
@@ -185,7 +185,7 @@ namespace Tests
         {
             using (var run = new Run())
             {
-                run.Do(Net.JoinCard, "click 127.0.0.1", "key Backspace 9", "type localhost", "click 7777", "key Backspace 4", "type " + Net.FreePort(), "click Join Room 2");
+                run.Do(Run.JoinCard, "click 127.0.0.1", "key Backspace 9", "type localhost", "click 7777", "key Backspace 4", "type " + Net.FreePort(), "click Join Room 2");
                 run.Wait(39f);
                 Assert.True(run.Shows("Connecting…"));
                 run.Wait(1.5f);

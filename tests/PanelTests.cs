@@ -27,10 +27,6 @@ namespace Tests
 
         private static void Back(Run run) => ClickAt(run, 1379f, 237f);
 
-        private const string CreateCard = "click Host a game and send your IP";
-        private const string JoinCard = "click Enter a friend's IP";
-        private const string SettingsCard = "click Font, scroll, hotkey";
-
         [Fact]
         public void LoadingPatchesRegistersAndMakesAnInstallIdOnce()
         {
@@ -60,9 +56,9 @@ namespace Tests
                 typeof(Plugin).GetProperty("SerializersOk").SetValue(null, false);
                 run.Wait(0.1f);
                 Assert.True(run.Shows("Initialization failed"));
-                run.Do(JoinCard);
+                run.Do(Run.JoinCard);
                 Assert.True(run.Shows("Patches not applied — cannot join"));
-                run.Do(JoinCard);
+                run.Do(Run.JoinCard);
                 Assert.False(DirectNet.DirectSessionActive);
                 Assert.DoesNotContain("Join start", run.Output);
             }
@@ -97,10 +93,10 @@ namespace Tests
         {
             using (var run = new Run())
             {
-                run.Do(SettingsCard, "click click to change", "key A");
+                run.Do(Run.SettingsCard, "click click to change", "key A");
                 Assert.Contains("ToggleKey = A", run.Config);
                 Back(run);
-                run.Do(JoinCard, "click 127.0.0.1", "type a");
+                run.Do(Run.JoinCard, "click 127.0.0.1", "type a");
                 Assert.True(run.Shows("127.0.0.1a"));
                 // A bare key press, with no character, still toggles.
                 run.Do("key A");
@@ -116,7 +112,7 @@ namespace Tests
                 Assert.True(run.Shows("Not connected"));
                 Assert.True(run.Shows("Quick start"));
                 Assert.True(run.Shows("HowToFishDirect v1.3.0 · for game 1.1.3"));
-                foreach (var (card, title) in new[] { (CreateCard, "Create Room"), (JoinCard, "Join Room"), (SettingsCard, "Mod Settings") })
+                foreach (var (card, title) in new[] { (Run.CreateCard, "Create Room"), (Run.JoinCard, "Join Room"), (Run.SettingsCard, "Mod Settings") })
                 {
                     run.Do(card);
                     Assert.Equal(title, run.Texts[0]);
@@ -166,7 +162,7 @@ namespace Tests
                 .Select(a => a.Address.ToString()).ToList();
             using (var run = new Run())
             {
-                run.Do(CreateCard);
+                run.Do(Run.CreateCard);
                 foreach (string ip in expected) Assert.True(run.Shows(": " + ip));
                 Assert.False(run.Shows("127.0.0.1"));
                 if (expected.Count == 0)
@@ -183,17 +179,10 @@ namespace Tests
         [Fact]
         public void JoinPortAndHistoryComeFromTheConfigDedupedAndCappedThenFillAndClear()
         {
-            string dir;
-            using (var run = new Run())
+            using (var run = Run.AgainWithConfig(cfg => cfg.Replace("RecentJoinTargets = ",
+                "RecentJoinTargets = a.lan:1| A.LAN:1 |b:2|c:3|d:4|e:5|f:6|g:7|h:8|i:9").Replace("Port = 7777", "Port = 7001")))
             {
-                dir = run.Dir;
-            }
-            string cfg = System.IO.Path.Combine(dir, "BepInEx", "config", "com.htfdirect.directconnect.cfg");
-            System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("RecentJoinTargets = ",
-                "RecentJoinTargets = a.lan:1| A.LAN:1 |b:2|c:3|d:4|e:5|f:6|g:7|h:8|i:9").Replace("Port = 7777", "Port = 7001"));
-            using (var run = Run.In(dir))
-            {
-                run.Do(JoinCard);
+                run.Do(Run.JoinCard);
                 Assert.Contains("7001", run.Texts);
                 Assert.True(run.Shows("8 entries, click to fill"));
                 Assert.True(run.Shows("h:8"));
@@ -212,7 +201,7 @@ namespace Tests
         {
             using (var run = new Run())
             {
-                run.Do(SettingsCard);
+                run.Do(Run.SettingsCard);
                 float before = run.RectOf("Mod Settings").height;
                 Step(run, "Font size", true);
                 run.Wait(0.1f);
@@ -249,17 +238,17 @@ namespace Tests
                 // Enough saves that the Create Room page scrolls.
                 System.IO.Directory.CreateDirectory(System.IO.Path.Combine(run.Dir, "Saves"));
                 for (int i = 0; i < 6; i++) System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "Saves", "world" + i + ".txt"), "island=0\n");
-                run.Do(CreateCard);
+                run.Do(Run.CreateCard);
                 run.Wait(0.3f);
                 float top = run.RectOf("UDP port").y;
                 run.Do("wheel 1");
                 Assert.Equal(top - 60f, run.RectOf("UDP port").y);
                 Back(run);
-                run.Do(SettingsCard);
+                run.Do(Run.SettingsCard);
                 Step(run, "Scroll speed", false);
                 Step(run, "Scroll speed", false);
                 Back(run);
-                run.Do(CreateCard, "wheel 1");
+                run.Do(Run.CreateCard, "wheel 1");
                 run.Wait(0.3f);
                 Assert.Equal(top - 20f, run.RectOf("UDP port").y);
             }
@@ -338,12 +327,12 @@ namespace Tests
         {
             using (var run = new Run())
             {
-                run.Do(JoinCard, "click 127.0.0.1", "key Backspace 9", "type 10.0.0.1:1", "click Join Room 2");
+                run.Do(Run.JoinCard, "click 127.0.0.1", "key Backspace 9", "type 10.0.0.1:1", "click Join Room 2");
                 Assert.True(run.Shows("Error: Do not include the port"));
                 run.Do("click 7777", "key Backspace", "type 99999", "click Join Room 2");
                 Assert.True(run.Shows("Error: invalid UDP port"));
                 Back(run);
-                run.Do(CreateCard, "click Create Room 2");
+                run.Do(Run.CreateCard, "click Create Room 2");
                 Assert.True(run.Shows("Error: select a save first"));
                 run.Do("click 7777", "key Backspace 4", "type 0", "click Create Room 2");
                 Assert.True(run.Shows("Error: invalid UDP port"));
@@ -356,14 +345,7 @@ namespace Tests
         {
             foreach (var (stored, works) in new[] { ("f8", KeyCode.F8), ("300", KeyCode.F7), ("junk", KeyCode.F7), ("None", KeyCode.F7) })
             {
-                string dir;
-                using (var run = new Run())
-                {
-                    dir = run.Dir;
-                }
-                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "BepInEx", "config", "com.htfdirect.directconnect.cfg"),
-                    "[UI]\nToggleKey = " + stored + "\n");
-                using (var run = Run.In(dir))
+                using (var run = Run.AgainWithConfig(cfg => "[UI]\nToggleKey = " + stored + "\n"))
                 {
                     Assert.Contains(works.ToString(), run.Texts);
                     run.Do("key " + works);

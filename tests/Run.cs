@@ -16,6 +16,11 @@ namespace Tests
     /// </summary>
     public class Run : IDisposable
     {
+        // The home page's cards, clicked by their descriptions, which no other text holds.
+        public const string CreateCard = "click Host a game and send your IP";
+        public const string JoinCard = "click Enter a friend's IP";
+        public const string SettingsCard = "click Font, scroll, hotkey";
+
         public readonly string Dir;
         private readonly StringWriter _out = new StringWriter();
         private readonly TextWriter _console = Console.Out;
@@ -42,6 +47,15 @@ namespace Tests
 
         /// <summary>A later start in the same game folder.</summary>
         public static Run In(string dir, params string[] args) => new Run(dir, args, false);
+
+        /// <summary>A second start in a first start's game folder, its config edited in between.</summary>
+        public static Run AgainWithConfig(Func<string, string> edit)
+        {
+            var first = new Run();
+            first.Dispose();
+            File.WriteAllText(first.ConfigPath, edit(first.Config));
+            return In(first.Dir);
+        }
 
         public string ConfigPath => Path.Combine(Dir, "BepInEx", "config", "com.htfdirect.directconnect.cfg");
 
