@@ -104,6 +104,7 @@ namespace Example
                 case "wait": Wait(double.Parse(rest, CultureInfo.InvariantCulture)); return true;
                 case "screen": Screen(); return true;
                 case "click": Click(rest); return true;
+                case "drag": Drag(rest); return true;
                 case "type":
                     foreach (char c in rest) Key(KeyFor(c), c);
                     Frame();
@@ -184,6 +185,24 @@ namespace Example
             EngineLoop.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = point });
             Frame();
             EngineLoop.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = point });
+            Frame();
+        }
+
+        // "drag X1 Y1 X2 Y2": mouse down at the first point, one drag to the second, mouse up there.
+        private static void Drag(string points)
+        {
+            float[] p = Array.ConvertAll(points.Split(' ', StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, CultureInfo.InvariantCulture));
+            if (p.Length != 4)
+            {
+                Console.WriteLine("drag needs X1 Y1 X2 Y2");
+                return;
+            }
+            Vector2 from = new Vector2(p[0], p[1]), to = new Vector2(p[2], p[3]);
+            EngineLoop.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = from });
+            Frame();
+            EngineLoop.Queue(new Event { type = EventType.MouseDrag, button = 0, delta = to - from, mousePosition = to });
+            Frame();
+            EngineLoop.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = to });
             Frame();
         }
 

@@ -353,5 +353,32 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void ADragOnTheTopBarMovesThePanelAndLeavesItWholeOnScreen()
+        {
+            using (var run = new Run())
+            {
+                (string, float, float)[] Shifted(float dx, float dy) =>
+                    EngineLoop.LastFrameTexts.Select(t => (t.Text, t.Rect.x + dx, t.Rect.y + dy)).ToArray();
+                // A text drawn at its full size is not clipped by the screen's edge.
+                (string, float, float)[] Sizes() =>
+                    EngineLoop.LastFrameTexts.Select(t => (t.Text, t.Rect.width, t.Rect.height)).ToArray();
+                var before = Shifted(0f, 0f);
+                var fullSizes = Sizes();
+                run.Do("drag 1504 223 1204 423");
+                Assert.Equal(before, Shifted(300f, -200f));
+
+                Rect body = run.RectOf("Pick one to start");
+                var moved = Shifted(0f, 0f);
+                run.Do(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} 100 100", body.center.x, body.center.y));
+                Assert.Equal(moved, Shifted(0f, 0f));
+
+                Rect title = run.RectOf("How to Fish · Direct");
+                run.Do(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} 1915 1075", title.center.x, title.center.y));
+                Assert.Equal(fullSizes, Sizes());
+                Assert.All(EngineLoop.LastFrameTexts, t => Assert.True(t.Rect.x >= 0f && t.Rect.y >= 0f && t.Rect.xMax <= 1920f && t.Rect.yMax <= 1080f));
+            }
+        }
     }
 }

@@ -218,6 +218,11 @@ namespace UnityEngine
         private static List<DrawnText> _drawn = new List<DrawnText>();
         private static int _controlId;
 
+        // The window being drawn, its rect as DragWindow moves it, and the window a drag holds.
+        private static int _windowId;
+        private static Rect _windowRect;
+        private static int? _draggedWindow;
+
         internal static bool Repainting => Event.current != null && Event.current.type == EventType.Repaint;
 
         internal static bool Layouting => Event.current != null && Event.current.type == EventType.Layout;
@@ -253,8 +258,11 @@ namespace UnityEngine
             EngineLoop.Call(c, "OnGUI");
         }
 
+        /// <summary>Draws the window; returns its rect as a drag inside it moved it.</summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
+            _windowId = id;
+            _windowRect = clientRect;
             GUIClip.Push(clientRect, Vector2.zero);
             try
             {
@@ -265,11 +273,32 @@ namespace UnityEngine
             {
                 GUIClip.Pop();
             }
-            return clientRect;
+            return _windowRect;
         }
 
+        /// <summary>
+        /// A mouse-down inside position (window coordinates) that no control drawn before has used
+        /// starts a drag; each mouse-drag then moves the window by its delta, until the mouse-up.
+        /// </summary>
         public static void DragWindow(Rect position)
         {
+            Event e = Event.current;
+            if (e.type == EventType.MouseDown && e.button == 0 && position.Contains(e.mousePosition))
+            {
+                _draggedWindow = _windowId;
+                e.Use();
+            }
+            else if (_draggedWindow == _windowId && e.type == EventType.MouseDrag)
+            {
+                _windowRect.x += e.delta.x;
+                _windowRect.y += e.delta.y;
+                e.Use();
+            }
+            else if (_draggedWindow == _windowId && e.type == EventType.MouseUp)
+            {
+                _draggedWindow = null;
+                e.Use();
+            }
         }
 
         /// <summary>A mouse-down inside takes keyboard focus; typed characters are appended up to maxLength.</summary>

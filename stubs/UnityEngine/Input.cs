@@ -6,6 +6,7 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
+        MouseDrag = 3,
         KeyDown = 4,
         ScrollWheel = 6,
         Repaint = 7,
