@@ -182,10 +182,8 @@ namespace Example
                 }
                 point = found.Value.Rect.center;
             }
-            EngineLoop.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = point });
-            Frame();
-            EngineLoop.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = point });
-            Frame();
+            Mouse(EventType.MouseDown, point, Vector2.zero);
+            Mouse(EventType.MouseUp, point, Vector2.zero);
         }
 
         // "drag X1 Y1 X2 Y2": mouse down at the first point, one drag to the second, mouse up there.
@@ -198,11 +196,15 @@ namespace Example
                 return;
             }
             Vector2 from = new Vector2(p[0], p[1]), to = new Vector2(p[2], p[3]);
-            EngineLoop.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = from });
-            Frame();
-            EngineLoop.Queue(new Event { type = EventType.MouseDrag, button = 0, delta = to - from, mousePosition = to });
-            Frame();
-            EngineLoop.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = to });
+            Mouse(EventType.MouseDown, from, Vector2.zero);
+            Mouse(EventType.MouseDrag, to, to - from);
+            Mouse(EventType.MouseUp, to, Vector2.zero);
+        }
+
+        // One left-button event at a screen point, then a frame.
+        private static void Mouse(EventType type, Vector2 point, Vector2 delta)
+        {
+            EngineLoop.Queue(new Event { type = type, button = 0, delta = delta, mousePosition = point });
             Frame();
         }
 
