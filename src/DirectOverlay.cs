@@ -1060,6 +1060,9 @@ namespace HowToFishDirect
             if (!ApplySaveSelection()) return; // toast already shown
             if (DirectTransport.Host(p, _maxPlayers))
             {
+                // An address from an earlier join that never connected must not enter history
+                // when this host session becomes ready.
+                _pendingHistoryIp = null;
                 StartWatchdog();
                 Go(Page.Home);
             }
@@ -1584,8 +1587,9 @@ namespace HowToFishDirect
             while (t < Timeout)
             {
                 // The session ended some other way, for example through the Disconnect button.
-                // Exit quietly without aborting to the menu or recording history.
-                if (!DirectNet.DirectSessionActive)
+                // Exit quietly without aborting to the menu or recording history. A host's reject
+                // also ends the session (its kick stops the client) and is handled below.
+                if (!DirectNet.DirectSessionActive && string.IsNullOrEmpty(DirectNet.LastRejectReason))
                 {
                     _pendingHistoryIp = null;
                     _watchdog = null;

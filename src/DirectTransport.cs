@@ -357,7 +357,7 @@ namespace HowToFishDirect
                     return false;
                 }
 
-                if (trimmed == "0.0.0.0" || trimmed == "255.255.255.255")
+                if (address.Equals(IPAddress.Any) || address.Equals(IPAddress.Broadcast))
                 {
                     error = Loc.T("0.0.0.0 / 255.255.255.255 不能作为连接地址", "0.0.0.0 / 255.255.255.255 cannot be used as a host address");
                     return false;

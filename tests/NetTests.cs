@@ -174,7 +174,8 @@ namespace Tests
                 run.Do(Net.JoinCommands(port));
                 Assert.True(Net.Until(() => run.Shows("Connection rejected")), run.Output);
                 Assert.True(run.Shows("Game version mismatch: host 1.1.4, you 1.1.3"));
-                Net.Until(() => !DirectNet.DirectSessionActive);
+                Assert.True(Net.Until(() => run.Shows("Connection failed: Game version mismatch")), run.Output);
+                Assert.False(DirectNet.DirectSessionActive);
                 Assert.True(MainMenuManager.IsInMenu);
                 Assert.Contains("RecentJoinTargets = \n", run.Config);
             }
@@ -210,6 +211,13 @@ namespace Tests
                 Assert.True(MainMenuManager.IsInMenu);
                 Assert.True(ConnectionManager.IsUsingSteam);
                 Assert.Equal(LocalConnectionState.Stopped, DirectTransport.GetUtp().GetConnectionState(true));
+
+                // A join that never connected, left by Disconnect, then hosting again: the join's
+                // address stays out of the history.
+                run.Do(Run.JoinCard, "click " + port, "key Backspace 5", "type " + Net.FreePort(), "click Join Room 2", "click Disconnect");
+                run.Do(Run.CreateCard, "click Create Room 2");
+                Assert.True(Net.Until(() => run.Shows("Connected")), run.Output);
+                Assert.Contains("RecentJoinTargets = \n", run.Config);
             }
         }
 

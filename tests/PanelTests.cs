@@ -313,8 +313,9 @@ namespace Tests
             Assert.Equal("Please enter the host IP", Why("  "));
             Assert.Equal("IPv6 is not supported; use an IPv4 address or domain", Why("::1"));
             Assert.Equal("Do not include the port; put it in the 'UDP port' field", Why("10.0.0.1:7777"));
-            Assert.Equal("0.0.0.0 / 255.255.255.255 cannot be used as a host address", Why("0.0.0.0"));
-            Assert.Equal("0.0.0.0 / 255.255.255.255 cannot be used as a host address", Why("255.255.255.255"));
+            // Each address in two spellings that IPv4 parsing reads the same.
+            foreach (string unusable in new[] { "0.0.0.0", "0", "255.255.255.255", "4294967295" })
+                Assert.Equal("0.0.0.0 / 255.255.255.255 cannot be used as a host address", Why(unusable));
             foreach (string noise in new[] { "my host", "host/x", "a\\b", "a|b", ".lan" })
                 Assert.Equal("Invalid host address format", Why(noise));
             string none;
