@@ -1079,9 +1079,11 @@ namespace HowToFishDirect
             }
 
             string ip = (_joinIp ?? string.Empty).Trim();
-            if (Plugin.CfgJoinIp != null) Plugin.CfgJoinIp.Value = ip;
             if (DirectTransport.Join(ip, p))
             {
+                // Kept only once the join has started, so a refused address never replaces the
+                // last one used.
+                if (Plugin.CfgJoinIp != null) Plugin.CfgJoinIp.Value = ip;
                 // The address is only held as pending here. The watchdog adds it to history once
                 // the session is ready, so a join that is rejected or times out leaves history
                 // unchanged.

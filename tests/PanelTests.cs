@@ -330,6 +330,7 @@ namespace Tests
             {
                 run.Do(Run.JoinCard, "click 127.0.0.1", "key Backspace 9", "type 10.0.0.1:1", "click Join Room 2");
                 Assert.True(run.Shows("Error: Do not include the port"));
+                Assert.Contains("LastHostIp = 127.0.0.1\n", run.Config);
                 run.Do("click 7777", "key Backspace", "type 99999", "click Join Room 2");
                 Assert.True(run.Shows("Error: invalid UDP port"));
                 Back(run);
