@@ -5,7 +5,6 @@ using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Managing.Logging;
 using FishNet.Managing.Server;
-using FishNet.Object;
 using FishNet.Serializing;
 using FishNet.Transporting;
 using Steamworks;

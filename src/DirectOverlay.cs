@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace HowToFishDirect

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Reflection;
-using FishNet;
 using FishNet.Managing;
 using FishNet.Transporting;
 using FishNet.Transporting.Multipass;

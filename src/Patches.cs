@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FishNet;
 using FishNet.Connection;
 using FishNet.Managing;
 using HarmonyLib;

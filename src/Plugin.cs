@@ -1,17 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
-using FishNet;
-using FishNet.Connection;
-using FishNet.Managing;
-using FishNet.Object;
-using FishNet.Serializing;
-using FishNet.Transporting;
 using HarmonyLib;
-using Steamworks;
 using System;
-using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace HowToFishDirect
