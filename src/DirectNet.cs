@@ -14,9 +14,8 @@ namespace HowToFishDirect
 {
     public static class DirectNet
     {
-        // Bumped whenever the direct-connect wire protocol changes.
-        // The host refuses clients whose protocol differs.
-        private const int Protocol = 1;
+        // The direct-connect wire protocol. The host refuses clients whose protocol differs.
+        private const int Protocol = Plugin.ProtocolVersion;
 
         private static NetworkManager _networkManager;
         private static bool _registered;

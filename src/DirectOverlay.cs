@@ -48,7 +48,7 @@ namespace HowToFishDirect
 
         // Host form.
         private string _port = "7777";
-        private int _maxPlayers = 8;
+        private int _maxPlayers = DirectTransport.VanillaMaxPlayers;
 
         // Join form.
         private string _joinIp = "127.0.0.1";
@@ -497,7 +497,7 @@ namespace HowToFishDirect
 
         private string StatusDetail()
         {
-            if (!Plugin.Ready) return Loc.T("补丁或序列化器未生效（本模组适配 1.1.3）", "Patches or serializers failed (this mod targets 1.1.3)");
+            if (!Plugin.Ready) return Loc.T("补丁或序列化器未生效（本模组适配 " + Plugin.SupportedGameVersion + "）", "Patches or serializers failed (this mod targets " + Plugin.SupportedGameVersion + ")");
             if (!string.IsNullOrEmpty(DirectNet.LastRejectReason)) return DirectNet.LastRejectReason;
             if (DirectTransport.SessionReady) return Loc.T("已进入房间，按 " + ToggleKeyName() + " 可隐藏面板", "In the room. Press " + ToggleKeyName() + " to hide the panel");
             if (DirectNet.DirectSessionActive) return Loc.T("正在与主机建立连接…", "Connecting to the host…");
@@ -517,8 +517,8 @@ namespace HowToFishDirect
         private void DrawFooter()
         {
             Rect r = Row(22f);
-            string line = Loc.T("HowToFishDirect v1.3.0　·　适配游戏 1.1.3",
-                                "HowToFishDirect v1.3.0 · for game 1.1.3");
+            string line = Loc.T("HowToFishDirect v" + Plugin.PluginVersion + "　·　适配游戏 " + Plugin.SupportedGameVersion,
+                                "HowToFishDirect v" + Plugin.PluginVersion + " · for game " + Plugin.SupportedGameVersion);
             _ui.DrawText(r, line, _ui.Caption);
         }
 
@@ -570,7 +570,7 @@ namespace HowToFishDirect
 
             Section(Loc.T("房间设置", "Room"));
             FieldRow(Loc.T("UDP 端口", "UDP port"), ref _port, "7777", 6);
-            _maxPlayers = StepperRow(Loc.T("总人数（含主机）", "Max players (incl. host)"), _maxPlayers, 1, 8, "host.max");
+            _maxPlayers = StepperRow(Loc.T("总人数（含主机）", "Max players (incl. host)"), _maxPlayers, 1, DirectTransport.VanillaMaxPlayers, "host.max");
 
             GUILayout.Space(12f);
             Rect create = Row(52f);
@@ -713,8 +713,8 @@ namespace HowToFishDirect
             KeyCaptureRow();
 
             Section(Loc.T("关于", "About"));
-            AboutRow(Loc.T("模组版本", "Mod version"), "v1.3.0");
-            AboutRow(Loc.T("适配游戏", "Game version"), "1.1.3" + Loc.T("（当前 ", " (current ") + Application.version + Loc.T("）", ")"));
+            AboutRow(Loc.T("模组版本", "Mod version"), "v" + Plugin.PluginVersion);
+            AboutRow(Loc.T("适配游戏", "Game version"), Plugin.SupportedGameVersion + Loc.T("（当前 ", " (current ") + Application.version + Loc.T("）", ")"));
             AboutRow(Loc.T("补丁状态", "Patch status"), Plugin.PatchesCriticalOk ? Loc.T("正常", "OK") : Loc.T("异常", "Failed"),
                 Plugin.PatchesCriticalOk ? _ui.Primary : _ui.Danger);
             AboutRow(Loc.T("本机 ID", "Install ID"), ShortId(Plugin.InstallId));

@@ -195,7 +195,7 @@ namespace HowToFishDirect
 
                 // Out-of-range counts are clamped, not rejected. For example, 0 becomes 1 and 20
                 // becomes 8.
-                maxPlayers = Mathf.Clamp(maxPlayers, 1, 8);
+                maxPlayers = Mathf.Clamp(maxPlayers, 1, VanillaMaxPlayers);
 
                 // Claim the host's identity before anyone can connect.
                 DirectNet.ReserveHostIdentity();

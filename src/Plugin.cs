@@ -69,9 +69,9 @@ namespace HowToFishDirect
                     new ConfigDescription("UDP port used when hosting, and the default port used when joining.",
                         new AcceptableValueRange<int>(1, 65535)));
                 // Includes the host, so 1 means the host plays alone.
-                CfgMaxPlayers = Config.Bind("Network", "MaxPlayers", 8,
+                CfgMaxPlayers = Config.Bind("Network", "MaxPlayers", DirectTransport.VanillaMaxPlayers,
                     new ConfigDescription("Total players in the room, including the host (vanilla limit is 8).",
-                        new AcceptableValueRange<int>(1, 8)));
+                        new AcceptableValueRange<int>(1, DirectTransport.VanillaMaxPlayers)));
                 CfgJoinIp = Config.Bind("Network", "LastHostIp", "127.0.0.1",
                     "Last IP/domain used to join a host. Remembered between sessions.");
                 CfgShowOverlay = Config.Bind("UI", "ShowOverlay", true,
