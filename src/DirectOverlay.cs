@@ -91,7 +91,7 @@ namespace HowToFishDirect
 
         // Key of the control that received the current mouse-down; a click only fires
         // on the matching mouse-up over the same control.
-        private string _hotKey;
+        private string _hotControl;
 
         // ------------------------------------------------------------ Lifecycle
 
@@ -201,7 +201,7 @@ namespace HowToFishDirect
                 {
                     // While hidden, disarm any pending click so it cannot fire when the panel
                     // reappears.
-                    _hotKey = null;
+                    _hotControl = null;
                     return;
                 }
 
@@ -326,7 +326,7 @@ namespace HowToFishDirect
             Event cur = Event.current;
             // Any mouse-up disarms the pending click, after the page has had its chance to match
             // it. A press released outside its control therefore never fires on a later release.
-            if (cur != null && cur.type == EventType.MouseUp) _hotKey = null;
+            if (cur != null && cur.type == EventType.MouseUp) _hotControl = null;
 
             DrawToast(W, H);
 
@@ -803,7 +803,7 @@ namespace HowToFishDirect
                 {
                     // Arming also clears keyboard focus, so clicking any control takes focus away
                     // from a text field.
-                    _hotKey = key;
+                    _hotControl = key;
                     GUIUtility.keyboardControl = 0;
                     e.Use();
                 }
@@ -811,9 +811,9 @@ namespace HowToFishDirect
                 return false;
             }
 
-            if (e.type == EventType.MouseUp && e.button == 0 && _hotKey == key)
+            if (e.type == EventType.MouseUp && e.button == 0 && _hotControl == key)
             {
-                _hotKey = null;
+                _hotControl = null;
                 if (r.Contains(e.mousePosition))
                 {
                     e.Use();

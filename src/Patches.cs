@@ -303,8 +303,8 @@ namespace HowToFishDirect
             byte P_10,
             byte P_11,
             byte P_12,
-            bool P_13,
-            NetworkConnection P_14)
+            bool isBean,
+            NetworkConnection owner)
         {
             GameObject instance = null;
             try
@@ -334,15 +334,15 @@ namespace HowToFishDirect
                     P_10,
                     P_11,
                     P_12,
-                    P_13);
-                player.SetIsBean(P_13);
-                server.Spawn(instance, P_14, default(Scene));
+                    isBean);
+                player.SetIsBean(isBean);
+                server.Spawn(instance, owner, default(Scene));
 
                 // Track the player object spawned for this connection so a late
                 // identity handshake can be recognised.
-                if (P_14 != null)
+                if (owner != null)
                 {
-                    SpawnedPlayers[P_14.ClientId] = player;
+                    SpawnedPlayers[owner.ClientId] = player;
                 }
 
                 return true;
