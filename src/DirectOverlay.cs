@@ -323,10 +323,9 @@ namespace HowToFishDirect
             GUI.color = prev;
             GUILayout.EndArea();
 
-            Event cur = Event.current;
             // Any mouse-up disarms the pending click, after the page has had its chance to match
             // it. A press released outside its control therefore never fires on a later release.
-            if (cur != null && cur.type == EventType.MouseUp) _hotControl = null;
+            if (ev != null && ev.type == EventType.MouseUp) _hotControl = null;
 
             DrawToast(W, H);
 
@@ -385,8 +384,7 @@ namespace HowToFishDirect
             Rect keyBtn = new Rect(kbRoot.x + 8f, kbRoot.y + 5f, keyW, 18f);
             _ui.Fill(keyBtn, 5f, new Color(1f, 1f, 1f, 0.10f));
             _ui.Ring(keyBtn, 5f, _ui.BorderHi);
-            float keyTextW = _ui.TextSize(keyName, _ui.Caption).x;
-            _ui.DrawText(new Rect(keyBtn.center.x - keyTextW * 0.5f, keyBtn.y, keyTextW + 2f, keyBtn.height), keyName, _ui.Caption, _ui.Text);
+            _ui.DrawText(new Rect(keyBtn.center.x - keyDims.x * 0.5f, keyBtn.y, keyDims.x + 2f, keyBtn.height), keyName, _ui.Caption, _ui.Text);
             _ui.DrawText(new Rect(keyBtn.xMax + 6f, kbRoot.y, labelDims.x + 6f, kbRoot.height), labelText, _ui.Caption);
 
             Rect close = new Rect(W - 18f - 30f, 14f, 30f, 30f);
@@ -1450,8 +1448,7 @@ namespace HowToFishDirect
             _ipValues.Clear();
             try
             {
-                NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
-                foreach (NetworkInterface ni in nics)
+                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     // Each adapter has its own try, so one that throws is skipped without losing
                     // the rest.
